@@ -3,9 +3,11 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace WindowsHost
 {
@@ -69,6 +71,33 @@ namespace WindowsHost
             }
             finally { if (n > 0) cupsFreeDests(n, dests); }
             ReloadMonoPrinters();
+            return n > 0 ? list : ConfiguredQueues();
+        }
+
+        static readonly Dictionary<string, string> ConfKeys = new Dictionary<string, string>
+        {
+            { "Info", "printer-info" }, { "Location", "printer-location" }, { "MakeModel", "printer-make-and-model" },
+            { "DeviceURI", "device-uri" }, { "State", "printer-state" }, { "Shared", "printer-is-shared" }, { "Reason", "printer-state-reasons" },
+        };
+
+        /// <summary>While cupsd is stopped, the queues are read from its configuration file.</summary>
+        static List<CupsQueue> ConfiguredQueues()
+        {
+            List<CupsQueue> list = new List<CupsQueue>();
+            if (!File.Exists("/etc/cups/printers.conf")) return list;
+            CupsQueue q = null;
+            foreach (string line in File.ReadAllLines("/etc/cups/printers.conf"))
+            {
+                Match m = Regex.Match(line, @"^<(?:Default)?Printer (.+)>$");
+                if (m.Success) list.Add(q = new CupsQueue { Name = m.Groups[1].Value });
+                int sp = line.IndexOf(' ');
+                string key;
+                if (q == null || sp < 0 || !ConfKeys.TryGetValue(line.Substring(0, sp), out key)) continue;
+                string value = line.Substring(sp + 1);
+                if (key == "printer-state") value = value == "Stopped" ? "5" : "3";
+                if (key == "printer-is-shared") value = value == "Yes" ? "true" : "false";
+                q.Options[key] = value;
+            }
             return list;
         }
 

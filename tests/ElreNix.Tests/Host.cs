@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ElreNix.Tests
 {
-    /// <summary>Runs programs for the tests, and makes sure cupsd runs.</summary>
+    /// <summary>Runs programs for the tests, and prepares the working folder as stubs/start does.</summary>
     internal static class Host
     {
         static bool _ready;
@@ -17,8 +17,10 @@ namespace ElreNix.Tests
         public static void Ready()
         {
             if (_ready) return;
-            string pid = File.Exists("/run/cups/cupsd.pid") ? File.ReadAllText("/run/cups/cupsd.pid").Trim() : "";
-            if (pid.Length == 0 || !Directory.Exists("/proc/" + pid)) Run("cupsd");
+            string stubs = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs.TrimEnd('/'));
+            stubs = Path.Combine(stubs, "stubs");
+            Run(Path.Combine(stubs, "workdir"), Environment.CurrentDirectory);
             _ready = true;
         }
 

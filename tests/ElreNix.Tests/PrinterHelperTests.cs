@@ -84,6 +84,8 @@ namespace ElreNix.Tests
         {
             using (TestQueue q = new TestQueue().Stop())
             {
+                // As in the main window, the printer is picked from a fresh list.
+                Assert.NotNull(PrinterHelper.FindPrinter(q.Name));
                 PrinterHelper.PrintTestPage(q.Name);
                 Assert.Single(PrinterHelper.GetJobs(q.Name));
             }
