@@ -146,7 +146,10 @@ namespace WindowsHost
             t.GetMethod("LoadPrinters", flags).Invoke(null, null);
         }
 
-        /// <summary>Runs a CUPS tool that changes queues or jobs; a non-zero exit throws with its message.</summary>
+        /// <summary>
+        /// Runs a CUPS tool and returns its output; a non-zero exit throws with its message. Mono's
+        /// printer list is read again afterwards, as the tool may have changed the queues.
+        /// </summary>
         public static string Run(string file, params string[] args)
         {
             StringBuilder line = new StringBuilder();

@@ -127,6 +127,7 @@ namespace System.Management
                 case "win32_printer": return Printers();
                 case "win32_tcpipprinterport": return TcpPorts();
                 case "win32_printjob": return PrintJobs();
+                case "win32_pnpentity": return UsbPrinters();
                 default: throw new ArgumentException("Invalid class: " + cls);
             }
         }
@@ -224,6 +225,25 @@ namespace System.Management
                 o["HostAddress"] = u.Host;
                 o["PortNumber"] = (uint)(u.Port > 0 ? u.Port : raw ? 9100 : 515);
                 o["Protocol"] = raw ? 1u : 2u;
+                list.Add(o);
+            }
+            return list;
+        }
+
+        /// <summary>The USB printers that CUPS's usb backend sees, as working Plug and Play devices.</summary>
+        static List<ManagementObject> UsbPrinters()
+        {
+            List<ManagementObject> list = new List<ManagementObject>();
+            foreach (Match m in Regex.Matches(Cups.Run("lpinfo", "--include-schemes", "usb", "-v"), @"^\S+ (usb://\S+)$", RegexOptions.Multiline))
+            {
+                Uri u = new Uri(m.Groups[1].Value);
+                ManagementObject o = New("Win32_PnPEntity");
+                o["DeviceID"] = m.Groups[1].Value;
+                o["Name"] = Uri.UnescapeDataString(u.Host + u.AbsolutePath).Replace('/', ' ');
+                o["PNPClass"] = "Printer";
+                o["Service"] = "usbprint";
+                o["ConfigManagerErrorCode"] = 0u;
+                o["Present"] = true;
                 list.Add(o);
             }
             return list;
