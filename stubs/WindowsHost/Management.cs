@@ -128,6 +128,7 @@ namespace System.Management
                 case "win32_tcpipprinterport": return TcpPorts();
                 case "win32_printjob": return PrintJobs();
                 case "win32_pnpentity": return UsbPrinters();
+                case "win32_printerdriver": return Drivers();
                 default: throw new ArgumentException("Invalid class: " + cls);
             }
         }
@@ -225,6 +226,26 @@ namespace System.Management
                 o["HostAddress"] = u.Host;
                 o["PortNumber"] = (uint)(u.Port > 0 ? u.Port : raw ? 9100 : 515);
                 o["Protocol"] = raw ? 1u : 2u;
+                list.Add(o);
+            }
+            return list;
+        }
+
+        /// <summary>The drivers that CUPS offers (lpinfo -m), with the file each comes from.</summary>
+        static List<ManagementObject> Drivers()
+        {
+            List<ManagementObject> list = new List<ManagementObject>();
+            foreach (Match m in Regex.Matches(Cups.Run("lpinfo", "-m"), @"^(\S+) (.+)$", RegexOptions.Multiline))
+            {
+                string ppd = m.Groups[1].Value, file = "";
+                Match drv = Regex.Match(ppd, @"^drv:///([^/]+)/");
+                if (drv.Success) file = "/usr/share/cups/drv/" + drv.Groups[1].Value;
+                else if (ppd.StartsWith("lsb/usr/", StringComparison.Ordinal)) file = "/usr/share/ppd/" + ppd.Substring(8);
+                else if (Regex.IsMatch(ppd, @"^[^:]+\.ppd(\.gz)?$")) file = "/usr/share/cups/model/" + ppd;
+                ManagementObject o = New("Win32_PrinterDriver");
+                o["Name"] = m.Groups[2].Value;
+                o["DriverPath"] = file;
+                o["Version"] = 3u;
                 list.Add(o);
             }
             return list;

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ElreNix.Tests
 {
-    /// <summary>Runs programs for the tests, and prepares the working folder as stubs/start does.</summary>
+    /// <summary>Runs programs for the tests, and prepares the working folder and PATH as stubs/start does.</summary>
     internal static class Host
     {
         static bool _ready;
@@ -21,6 +21,7 @@ namespace ElreNix.Tests
             while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs.TrimEnd('/'));
             stubs = Path.Combine(stubs, "stubs");
             Run(Path.Combine(stubs, "workdir"), Environment.CurrentDirectory);
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
             _ready = true;
         }
 
