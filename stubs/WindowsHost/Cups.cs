@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceProcess;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -71,7 +72,7 @@ namespace WindowsHost
             }
             finally { if (n > 0) cupsFreeDests(n, dests); }
             ReloadMonoPrinters();
-            return n > 0 ? list : ConfiguredQueues();
+            return n > 0 || new ServiceController("Spooler").Status == ServiceControllerStatus.Running ? list : ConfiguredQueues();
         }
 
         static readonly Dictionary<string, string> ConfKeys = new Dictionary<string, string>
