@@ -80,6 +80,7 @@ namespace System.Management
                 if (at != w.Length) throw new ArgumentException("Invalid query: " + _query);
             }
             string props = m.Groups["props"].Value.Trim();
+            HashSet<string> keep = new HashSet<string>(Regex.Split(props, @"\s*,\s*"), StringComparer.OrdinalIgnoreCase);
 
             List<ManagementObject> result = new List<ManagementObject>();
             foreach (ManagementObject o in Win32Classes.Read(cls))
@@ -87,11 +88,8 @@ namespace System.Management
                 if (where.Count > 0 && !where.Exists(c => string.Equals(Convert.ToString(o[c.Key]), c.Value, StringComparison.OrdinalIgnoreCase)))
                     continue;
                 if (props != "*")
-                {
-                    HashSet<string> keep = new HashSet<string>(Regex.Split(props, @"\s*,\s*"), StringComparer.OrdinalIgnoreCase);
                     foreach (string k in new List<string>(o.Properties.Keys))
                         if (!keep.Contains(k)) o.Properties.Remove(k);
-                }
                 result.Add(o);
             }
             return result;
