@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -52,16 +53,7 @@ namespace ElreNix.Tests
         {
             Host.Ready();
             Name = prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
-            string[] args = { "-p", Name, "-E", "-v", uri, "-m", model };
-            Host.Run("lpadmin", Concat(args, options));
-        }
-
-        static string[] Concat(string[] a, string[] b)
-        {
-            string[] r = new string[a.Length + b.Length];
-            a.CopyTo(r, 0);
-            b.CopyTo(r, a.Length);
-            return r;
+            Host.Run("lpadmin", new[] { "-p", Name, "-E", "-v", uri, "-m", model }.Concat(options).ToArray());
         }
 
         public TestQueue Stop() { Host.Run("cupsdisable", Name); return this; }
