@@ -326,9 +326,6 @@ namespace ElreNix
                 var list = new ListBox();
                 list.Location = new Point(12, 62); list.Size = new Size(492, 170);
                 foreach (var m in models) list.Items.Add(m);
-                // This index is set before the handler below is attached, so the handler does not
-                // run for this first selection.
-                if (models.Count > 0) list.SelectedIndex = 0;
                 list.SelectedIndexChanged += delegate
                 {
                     if (list.SelectedItem != null)
@@ -339,6 +336,9 @@ namespace ElreNix
                         if (_txtPrinter.Text.Length == 0) _txtPrinter.Text = list.SelectedItem.ToString();
                     }
                 };
+                // This index is set after the handler is attached, so the first model also fills
+                // the model box.
+                if (models.Count > 0) list.SelectedIndex = 0;
 
                 var lblM = new Label();
                 lblM.Text = "型号名（/m 参数，可手动修改）："; lblM.AutoSize = true; lblM.Location = new Point(12, 244);

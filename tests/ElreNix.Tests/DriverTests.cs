@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Windows.Forms;
 using Xunit;
 
 namespace ElreNix.Tests
@@ -36,6 +38,19 @@ namespace ElreNix.Tests
             DriverInfo d = PrinterHelper.GetDrivers().Single(x => x.Model == _model);
             Assert.Equal(3u, d.Version);
             Assert.True(File.Exists(d.DriverPath));
+        }
+
+        [Fact]
+        public void TheFirstModelOfTheInfIsTakenWhenTheUserAcceptsIt()
+        {
+            // The dialog DriverForm opens on the models it parsed from the INF.
+            Type pick = typeof(DriverForm).GetNestedType("InfModelPickDialog", BindingFlags.NonPublic);
+            using (Form f = (Form)Activator.CreateInstance(pick, _inf, InfHelper.ParseModels(_inf), true))
+            {
+                f.Show();
+                Assert.Equal(_model, pick.GetProperty("ModelText").GetValue(f));
+                Assert.Equal(_model, pick.GetProperty("PrinterNameText").GetValue(f));
+            }
         }
 
         [Fact]
