@@ -382,12 +382,12 @@ namespace ElreNix
             {
                 r.Kind = "共享打印机（服务器 " + share + "）";
                 r.Details.Add("共享打印机的端口在对方机器上，本机无物理端口可测，改为测试与共享服务器的连通。");
-                // The ping result is informational only. Whether the server path is reachable
-                // alone decides Ok.
+                // The ping result is informational only. Whether the server's print$ share (its
+                // driver folder, shared with its printers) is reachable alone decides Ok.
                 PingHost(share, r.Details);
                 bool reachable = false;
-                // Any exception while probing the server path counts as unreachable.
-                try { reachable = System.IO.Directory.Exists(@"\\" + share); } catch { }
+                // Any exception while probing the share counts as unreachable.
+                try { reachable = System.IO.Directory.Exists(@"\\" + share + @"\print$"); } catch { }
                 if (reachable) { r.Details.Add("可访问共享服务器 \\\\" + share + "。"); r.Ok = true; r.Summary = "√ 与共享服务器 " + share + " 连通正常。若仍打不出来，问题多半在服务器侧——请在服务器上检查那台打印机的端口与队列。"; }
                 else { r.Details.Add("无法访问共享服务器 \\\\" + share + "。"); r.Summary = "× 不通：无法访问共享服务器 " + share + "——服务器关机、网络不通或没有共享权限都会这样。请先确认能打开 \\\\" + share + " 再测打印。"; }
                 return r;
