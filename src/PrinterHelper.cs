@@ -236,11 +236,9 @@ namespace ElreNix
                 using (ManagementObject o = FindPrinterObject(name))
                 {
                     if (o == null) return false;
-                    using (ManagementBaseObject p = o.GetMethodParameters("SetDefaultPrinter"))
-                    {
-                        p["Name"] = name;
-                        o.InvokeMethod("SetDefaultPrinter", p, null);
-                    }
+                    // SetDefaultPrinter takes no input parameters: it acts on the printer it is
+                    // invoked on.
+                    o.InvokeMethod("SetDefaultPrinter", null, null);
                 }
                 return true;
             }

@@ -27,8 +27,6 @@ namespace System.Management
 
         public void SetPropertyValue(string propertyName, object propertyValue) { this[propertyName] = propertyValue; }
 
-        public ManagementBaseObject GetMethodParameters(string methodName) { return new ManagementBaseObject(); }
-
         public void InvokeMethod(string methodName, ManagementBaseObject inParameters, object options)
         {
             if (ClassName == "Win32_Printer" && methodName == "SetDefaultPrinter")
