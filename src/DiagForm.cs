@@ -522,7 +522,8 @@ namespace ElreNix
 
         private void ClearActions()
         {
-            _pnlActions.Controls.Clear();
+            // Disposing a button also takes it off the panel and frees its window handle.
+            while (_pnlActions.Controls.Count > 0) _pnlActions.Controls[0].Dispose();
         }
     }
 }
