@@ -25,6 +25,8 @@ namespace ElreNix
         {
             // Returns the trimmed text on OK, and null on Cancel or close, so callers can tell a
             // cancel from empty input.
+            // The font is not disposed with the form, so it is released here after the form.
+            using (Font font = new Font("Microsoft YaHei UI", 9f))
             using (Form f = new Form())
             {
                 f.Text = title;
@@ -32,7 +34,7 @@ namespace ElreNix
                 f.FormBorderStyle = FormBorderStyle.FixedDialog;
                 f.MinimizeBox = false; f.MaximizeBox = false; f.ShowInTaskbar = false;
                 f.ClientSize = new Size(430, 122);
-                f.Font = new Font("Microsoft YaHei UI", 9f);
+                f.Font = font;
                 Label l = new Label();
                 l.Text = label; l.AutoSize = true; l.Location = new Point(12, 14);
                 TextBox t = new TextBox();
