@@ -30,7 +30,7 @@ namespace ElreNix
             foreach (string raw in text.Split('\n'))
             {
                 // Splitting on '\n' and trimming '\r' handles both LF and CRLF line endings.
-                string l = raw.Trim(new char[] { '\r', ' ', '\t' });
+                string l = raw.Trim('\r', ' ', '\t');
                 if (l.Length == 0) continue;
                 int sc = l.IndexOf(';');
                 if (sc == 0) continue;
@@ -63,8 +63,8 @@ namespace ElreNix
                 {
                     int eq = l.IndexOf('=');
                     if (eq <= 0) continue;
-                    string k = l.Substring(0, eq).Trim().Trim(new char[] { '%' });
-                    string v = l.Substring(eq + 1).Trim().Trim(new char[] { '"' });
+                    string k = l.Substring(0, eq).Trim().Trim('%');
+                    string v = l.Substring(eq + 1).Trim().Trim('"');
                     // The first definition of a string key wins.
                     if (k.Length > 0 && !strings.ContainsKey(k)) strings.Add(k, v);
                 }
@@ -80,7 +80,7 @@ namespace ElreNix
                     int eq = l.IndexOf('=');
                     // "%Mfg% = HP,NTamd64,NTx86" yields "HP". That selects both [HP] and decorated
                     // sections such as [HP.NTamd64], across every architecture.
-                    string rhs = (eq >= 0 ? l.Substring(eq + 1) : l).Trim().Trim(new char[] { '"' });
+                    string rhs = (eq >= 0 ? l.Substring(eq + 1) : l).Trim().Trim('"');
                     int comma = rhs.IndexOf(',');
                     if (comma >= 0) rhs = rhs.Substring(0, comma).Trim(); // 去掉架构限定部分
                     if (rhs.Length == 0) continue;
@@ -98,18 +98,18 @@ namespace ElreNix
                 {
                     int eq = l.IndexOf('=');
                     if (eq <= 0) continue;
-                    string rhs = l.Substring(0, eq).Trim();
+                    string model = l.Substring(0, eq).Trim();
                     // Only a whole %token% is resolved. An unknown token keeps its percent signs
                     // in the result.
-                    if (rhs.Length > 2 && rhs.StartsWith("%", StringComparison.Ordinal) && rhs.EndsWith("%", StringComparison.Ordinal))
+                    if (model.Length > 2 && model.StartsWith("%", StringComparison.Ordinal) && model.EndsWith("%", StringComparison.Ordinal))
                     {
                         string r;
-                        if (strings.TryGetValue(rhs.Substring(1, rhs.Length - 2), out r)) rhs = r;
+                        if (strings.TryGetValue(model.Substring(1, model.Length - 2), out r)) model = r;
                     }
-                    rhs = rhs.Trim(new char[] { '"' }).Trim();
+                    model = model.Trim('"').Trim();
                     // Duplicates across architecture sections are dropped with a case-sensitive
                     // compare, keeping first-seen order.
-                    if (rhs.Length > 0 && !models.Contains(rhs)) models.Add(rhs);
+                    if (model.Length > 0 && !models.Contains(model)) models.Add(model);
                 }
             }
 
