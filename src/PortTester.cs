@@ -302,7 +302,7 @@ namespace ElreNix
                 {
                     foreach (ManagementObject o in s.Get())
                     {
-                        int code = (int)(AsUint(o["ConfigManagerErrorCode"]) == 0 ? 0 : AsUint(o["ConfigManagerErrorCode"]));
+                        int code = (int)AsUint(o["ConfigManagerErrorCode"]);
                         found.Add("  · " + AsString(o["Name"]) + "　" + (code == 0 ? "[在线，工作正常]" : "[异常，错误码 " + code + "：" + CmErrorText(code) + "]"));
                     }
                 }
