@@ -43,7 +43,6 @@ namespace ElreNix
         private readonly List<string> _report = new List<string>();
 
         public DiagForm(string presetPrinter)
-            : base()
         {
             BuildUi();
             LoadPrinters(presetPrinter);
@@ -239,7 +238,7 @@ namespace ElreNix
             Log("正在测试端口连通性（只探测，不发送打印数据）...");
             try
             {
-                ElreNix.PortTestResult r = PortTester.Test(p);
+                PortTestResult r = PortTester.Test(p);
                 Log(r.Conclusion + "（端口 " + p.PortName + "）");
                 foreach (string d in r.Details) Log("  " + d);
                 Log(r.Summary);

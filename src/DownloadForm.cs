@@ -14,7 +14,6 @@ namespace ElreNix
         private Label _lblOs;
 
         public DownloadForm(string presetModel)
-            : base()
         {
             BuildUi();
             // With no preset, or a guess that matches no item, SelectedIndex stays -1 and the

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Text;
 
 namespace ElreNix
 {
@@ -94,8 +96,8 @@ namespace ElreNix
         // 按非字母数字切词（不区分大小写，转大写返回）
         private static string[] SplitTokens(string s)
         {
-            System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>();
-            System.Text.StringBuilder cur = new System.Text.StringBuilder();
+            List<string> list = new List<string>();
+            StringBuilder cur = new StringBuilder();
             foreach (char c in s)
             {
                 // Only ASCII letters and digits build tokens. Any other character, including
