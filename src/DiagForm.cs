@@ -99,7 +99,7 @@ namespace ElreNix
 
             _timer = new Timer();
             _timer.Interval = 2000; // 每2秒检测一次上线状态
-            _timer.Tick += new EventHandler(OnWaitTick);
+            _timer.Tick += OnWaitTick;
             FormClosed += delegate
             {
                 _timer.Stop(); // 关闭窗口时停止定时器，防止关闭后仍在后台监测
@@ -182,7 +182,7 @@ namespace ElreNix
             {
                 Log("！打印服务未运行，打印必然失败。");
                 if (Ask("打印服务未运行，是否立即启动？（需要管理员）"))
-                    PrinterHelper.RestartSpooler(false, new Action<string>(Log));
+                    PrinterHelper.RestartSpooler(false, Log);
                 else
                     Log("已跳过启动打印服务。");
             }
@@ -194,8 +194,8 @@ namespace ElreNix
             Log("  队列任务数：" + _target.JobCount);
 
             SetActions(
-                new ActionButton("测试端口连通性", new Action(TestPortInDiag)),
-                new ActionButton("下一步：打印测试页", new Action(Step2)));
+                new ActionButton("测试端口连通性", TestPortInDiag),
+                new ActionButton("下一步：打印测试页", Step2));
         }
 
         // ---------- 第2步 测试打印 ----------
@@ -218,15 +218,15 @@ namespace ElreNix
             {
                 Log("测试页已发送到打印队列，请到打印机旁确认是否出纸、内容是否正常。");
                 SetActions(
-                    new ActionButton("测试页正常出纸（打印正常）", new Action(DoneNormal)),
-                    new ActionButton("未出纸 / 打印异常", new Action(Step3)));
+                    new ActionButton("测试页正常出纸（打印正常）", DoneNormal),
+                    new ActionButton("未出纸 / 打印异常", Step3));
             }
             else
             {
                 Log("发送失败通常为驱动或打印服务问题，直接检查驱动。");
                 SetActions(
-                    new ActionButton("下一步：检查驱动", new Action(Step5)),
-                    new ActionButton("重新发送一次", new Action(Step2)));
+                    new ActionButton("下一步：检查驱动", Step5),
+                    new ActionButton("重新发送一次", Step2));
             }
         }
 
@@ -266,7 +266,7 @@ namespace ElreNix
             if (p == null)
             {
                 Log("！打印机已从系统中消失（可能被拔出或被卸载）。");
-                SetActions(new ActionButton("重新检测", new Action(Step3)));
+                SetActions(new ActionButton("重新检测", Step3));
                 return;
             }
             if (p.Offline)
@@ -278,13 +278,13 @@ namespace ElreNix
                 Log("  3. 重新插回（建议换一个 USB 接口）；");
                 Log("  4. 等待系统重新识别设备。");
                 SetActions(
-                    new ActionButton("已重新插好，开始检测", new Action(WaitReplug)),
-                    new ActionButton("跳过，直接检查驱动", new Action(Step5)));
+                    new ActionButton("已重新插好，开始检测", WaitReplug),
+                    new ActionButton("跳过，直接检查驱动", Step5));
             }
             else
             {
                 Log("打印机未脱机（当前状态：" + p.StatusText + "），继续检查打印队列。");
-                SetActions(new ActionButton("下一步：检查打印队列", new Action(Step4)));
+                SetActions(new ActionButton("下一步：检查打印队列", Step4));
             }
         }
 
@@ -311,8 +311,8 @@ namespace ElreNix
                 _timer.Stop();
                 Log("√ 打印机已重新上线（状态：" + p.StatusText + "）。");
                 SetActions(
-                    new ActionButton("再打印一次测试页", new Action(Step2)),
-                    new ActionButton("仍未恢复，检查驱动", new Action(Step5)));
+                    new ActionButton("再打印一次测试页", Step2),
+                    new ActionButton("仍未恢复，检查驱动", Step5));
                 return;
             }
             // The online check runs first, so a printer that comes back on the 30th tick still
@@ -323,8 +323,8 @@ namespace ElreNix
                 Log("！等待超过 60 秒打印机仍未上线。");
                 Log("建议：更换 USB 线或 USB 接口；网络打印机检查电源、网线与 IP；仍不行则重装驱动。");
                 SetActions(
-                    new ActionButton("继续等待并检测", new Action(WaitReplug)),
-                    new ActionButton("去检查 / 重装驱动", new Action(Step5)));
+                    new ActionButton("继续等待并检测", WaitReplug),
+                    new ActionButton("去检查 / 重装驱动", Step5));
                 return;
             }
             // Logs progress every 5 ticks (10 s): at 10, 20, 30, 40 and 50 seconds; the 30th tick
@@ -344,8 +344,8 @@ namespace ElreNix
             {
                 Log("打印队列为空，无卡死任务。");
                 SetActions(
-                    new ActionButton("下一步：检查驱动", new Action(Step5)),
-                    new ActionButton("重新打印测试页", new Action(Step2)));
+                    new ActionButton("下一步：检查驱动", Step5),
+                    new ActionButton("重新打印测试页", Step2));
                 return;
             }
             Log("发现 " + jobs.Count + " 个任务：");
@@ -360,8 +360,8 @@ namespace ElreNix
             if (jobs.Count > 10) Log("  ... 其余 " + (jobs.Count - 10) + " 个任务省略");
             Log("队列中存在未完成任务，可能卡死导致后续无法打印。");
             SetActions(
-                new ActionButton("清空该打印机任务并重启服务", new Action(ClearQueueThenRetest)),
-                new ActionButton("跳过，检查驱动", new Action(Step5)));
+                new ActionButton("清空该打印机任务并重启服务", ClearQueueThenRetest),
+                new ActionButton("跳过，检查驱动", Step5));
         }
 
         private void ClearQueueThenRetest()
@@ -375,12 +375,12 @@ namespace ElreNix
             catch (Exception ex) { Log("取消任务出错：" + ex.Message); }
 
             if (Ask("是否继续重启打印服务并清空残留缓存？（更彻底，需要管理员）"))
-                PrinterHelper.RestartSpooler(true, new Action<string>(Log));
+                PrinterHelper.RestartSpooler(true, Log);
 
             // Offered whether or not cancelling or the restart succeeded.
             SetActions(
-                new ActionButton("重新打印测试页", new Action(Step2)),
-                new ActionButton("下一步：检查驱动", new Action(Step5)));
+                new ActionButton("重新打印测试页", Step2),
+                new ActionButton("下一步：检查驱动", Step5));
         }
 
         // ---------- 第5步 驱动 ----------
@@ -431,8 +431,8 @@ namespace ElreNix
                 {
                     using (DriverForm f = new DriverForm()) f.ShowDialog(this);
                 }),
-                new ActionButton("生成诊断报告", new Action(FinishReport)),
-                new ActionButton("重新诊断", new Action(StartDiag)));
+                new ActionButton("生成诊断报告", FinishReport),
+                new ActionButton("重新诊断", StartDiag));
         }
 
         // ---------- 报告 ----------
@@ -448,8 +448,8 @@ namespace ElreNix
             Log("打印机：" + (_target != null ? _target.Name + "（" + _target.DriverName + "）" : ""));
             Log("说明：以上为和烽打印测试工具一键诊断记录，可保存存档。");
             SetActions(
-                new ActionButton("保存报告", new Action(SaveReport)),
-                new ActionButton("重新诊断", new Action(StartDiag)));
+                new ActionButton("保存报告", SaveReport),
+                new ActionButton("重新诊断", StartDiag));
         }
 
         private void SaveReport()
@@ -510,11 +510,7 @@ namespace ElreNix
                 b.AutoSize = true;
                 b.Padding = new Padding(8, 2, 8, 2);
                 b.Margin = new Padding(4, 4, 4, 6);
-                // Copying into a local inside the loop gives each button its own handler; under
-                // the C# 4 compiler the foreach variable is shared across iterations, so capturing
-                // ab directly would make every button run the last handler.
-                Action handler = ab.Handler;
-                b.Click += delegate { handler(); };
+                b.Click += delegate { ab.Handler(); };
                 _pnlActions.Controls.Add(b);
             }
         }
