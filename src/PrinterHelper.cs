@@ -345,10 +345,10 @@ namespace ElreNix
             // The width minus a 40-unit inset on each side is split into seven slots, each bar 4
             // units narrower than its slot. For example, width 650 gives 81.4-unit slots and
             // 77.4-unit bars.
-            float w2 = (bounds.Width - 80) / bars.Length;
+            float slotWidth = (bounds.Width - 80) / bars.Length;
             for (int i = 0; i < bars.Length; i++)
             {
-                g.FillRectangle(bars[i], x + 40 + i * w2, infoY + 10, w2 - 4, 26);
+                g.FillRectangle(bars[i], x + 40 + i * slotWidth, infoY + 10, slotWidth - 4, 26);
             }
             g.DrawString("彩色条（缺色说明墨盒/喷头问题）", midFont, Brushes.Black, x + 40, infoY + 40);
 
