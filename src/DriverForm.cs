@@ -337,7 +337,7 @@ namespace ElreNix
                     }
                 };
                 // This index is set after the handler is attached, so the first model also fills
-                // the model box.
+                // the model box and starts the printer name, which the user can change.
                 if (models.Count > 0) list.SelectedIndex = 0;
 
                 var lblM = new Label();
@@ -350,9 +350,6 @@ namespace ElreNix
                 {
                     lblP.Text = "打印机名称（创建的打印机显示名）："; lblP.AutoSize = true; lblP.Location = new Point(12, 296);
                     _txtPrinter.Location = new Point(12, 318); _txtPrinter.Width = 492;
-                    // The printer name starts as the first detected model, and the user can change
-                    // it.
-                    if (models.Count > 0) _txtPrinter.Text = models[0];
                     btnTop = 350;
                 }
                 else { lblP.Visible = false; _txtPrinter.Visible = false; }
